@@ -139,7 +139,7 @@ namespace UnityEngine
                 result = list;
                 return true;
             }
-            if (!type.IsSerializable || value is Delegate || (type.Namespace ?? "").StartsWith("System")) return false;
+            if (!type.IsDefined(typeof(SerializableAttribute), false) || value is Delegate || (type.Namespace ?? "").StartsWith("System")) return false;
             if (map.TryGetValue(value, out object done))
             {
                 result = done;
