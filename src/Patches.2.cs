@@ -177,6 +177,9 @@ namespace MimirsWell
         /// </summary>
         private static void Prefix(InventoryGui __instance, Container container)
         {
+            // A hoard still open from before ends here, so switching windows writes back and its
+            // session neither hides the new window's elements nor ends the next session.
+            HoardContainer.CloseAll();
             // A null container means the plain inventory is being opened, which also restores the
             // hidden elements.
             HoardContainer hoard = container ? container.GetComponent<HoardContainer>() : null;

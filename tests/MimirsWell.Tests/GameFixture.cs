@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using MimirsWell.Example;
 using UnityEngine;
@@ -72,5 +73,14 @@ namespace MimirsWell.Tests
         }
 
         protected string Run(params string[] commands) => Game.Run(commands);
+
+        /// <summary>The printed line that starts with the prefix, trimmed.</summary>
+        protected static string Line(string output, string prefix) =>
+            output.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith(prefix));
+
+        protected Inventory Inventory(int piece) => Game.Host.Pieces[piece - 1].GetComponent<Container>().GetInventory();
+
+        protected static string Items(Inventory inventory) =>
+            string.Join(", ", inventory.GetAllItems().Select(i => $"{i.m_dropPrefab.name} {i.m_stack}"));
     }
 }
