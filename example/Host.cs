@@ -51,6 +51,11 @@ namespace MimirsWell.Example
             {
                 Console.WriteLine($"error: {(e is CommandError ? e.Message : "bad arguments for " + words[0])}");
             }
+            foreach (Piece piece in Object.FindObjectsOfType<Piece>().Where(p => !Pieces.Contains(p.gameObject)))
+            {
+                Pieces.Add(piece.gameObject);
+                Console.WriteLine($"#{Pieces.Count} {L(piece.m_name)} appeared at {piece.transform.position.x}, {piece.transform.position.z}");
+            }
         }
 
         private void Run(List<string> w)

@@ -68,7 +68,7 @@ namespace MimirsWell.Tests
         }
 
         [Fact]
-        public void ClosingWritesBackEmptiesTheWellAndUnlocksTheChests()
+        public void ClosingOrSwitchingWritesBackEmptiesTheWellAndUnlocksTheChests()
         {
             Open("build MW_RuneChest_Wood 3 0", "build piece_chest_wood 5 5", "fill #2 Wood 30");
             Run("take Wood 10", "close");
@@ -76,7 +76,7 @@ namespace MimirsWell.Tests
             Assert.Empty(Inventory(1).GetAllItems());
             Assert.Equal("", Game.Host.Pieces[0].GetComponent<ZNetView>().GetZDO().GetString("items"));
             Assert.False(RuneChest.IsLockedByOther(Game.Host.Pieces[1].GetComponent<Container>(), Game.Host.Second.GetPlayerID()));
-            string show = Run("use #3", "wait 0.2", "show");
+            string show = Run("use #1", "wait 1", "use #3", "wait 0.2", "show");
             Assert.Equal("window: Wooden chest (name shown, weight 0 shown)", Line(show, "window:"));
             Assert.Equal("buttons: take all shown, stack all shown", Line(show, "buttons:"));
             Assert.Equal("controls: none", Line(show, "controls:"));
