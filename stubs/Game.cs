@@ -168,7 +168,7 @@ public static class ZInput
 {
     private static readonly HashSet<KeyCode> s_held = new();
 
-    public static bool GetKey(KeyCode key, bool logWarning = true) => s_held.Contains(key);
+    public static bool GetKey(KeyCode key, bool logWarning = true) => !GUIManager.InputBlocked && s_held.Contains(key);
 
     /// <summary>The host presses or releases a key.</summary>
     public static void Hold(KeyCode key, bool held)
