@@ -67,7 +67,6 @@ namespace BepInEx.Bootstrap
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new();
         public static GameObject ManagerObject { get; private set; }
 
-        /// <summary>Loads a plugin dll and adds each of its [BepInPlugin] classes to the manager object.</summary>
         public static void LoadPlugin(string path)
         {
             ManagerObject ??= new GameObject("BepInEx_Manager");
@@ -114,7 +113,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        /// <summary>Reads the file again; each bound setting takes the file's value, else its default.</summary>
         public void Reload()
         {
             m_file.Clear();

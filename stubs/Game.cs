@@ -53,7 +53,6 @@ public class ZNet : MonoBehaviour
     public static long GetUID() => instance.m_acting;
     public bool IsLocal() => m_acting == m_peers[0].m_peer;
 
-    /// <summary>Runs an action as the given player's peer, with that player as the local player.</summary>
     public void RunAs(Player player, Action action) => RunAs(player.m_peer, action);
 
     internal void RunAs(long peer, Action action)
@@ -93,7 +92,6 @@ public class ZNetView : MonoBehaviour
 
     public void Register<T>(string name, Action<long, T> f) => m_rpcs[name] = (sender, args) => f(sender, (T)args[0]);
 
-    /// <summary>Runs the handler as the ZDO's owner.</summary>
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(m_zdo.m_owner, method, parameters);
 
     public void InvokeRPC(long target, string method, params object[] parameters)
@@ -170,7 +168,6 @@ public static class ZInput
 
     public static bool GetKey(KeyCode key, bool logWarning = true) => !GUIManager.InputBlocked && s_held.Contains(key);
 
-    /// <summary>The host presses or releases a key.</summary>
     public static void Hold(KeyCode key, bool held)
     {
         if (held) s_held.Add(key);
@@ -197,7 +194,6 @@ public class Hud : MonoBehaviour
     public static Hud instance;
     public GameObject[] m_pieceCategoryTabs = new GameObject[0];
 
-    /// <summary>One tab a piece category, the custom ones after the game's.</summary>
     private void Awake()
     {
         instance = this;
@@ -248,7 +244,6 @@ public class Player : Humanoid
     public override void Message(MessageHud.MessageType type, string msg) => MessageHud.instance.ShowMessage(this, Localization.instance.Localize(msg));
 }
 
-/// <summary>Starts the game: prefabs, the prefab event, Hud, network and players, the inventory window.</summary>
 public static class Game
 {
     private static GameObject s_holder;

@@ -30,7 +30,6 @@ public class InventoryGrid : MonoBehaviour
         UpdateGui(player, dragItem);
     }
 
-    /// <summary>One element a slot; a stack's amount text reads stack/max.</summary>
     private void UpdateGui(Player player, ItemDrop.ItemData dragItem)
     {
         int width = m_inventory.GetWidth(), count = width * m_inventory.GetHeight();
@@ -159,7 +158,6 @@ public class InventoryGui : MonoBehaviour
         m_dragAmount = amount;
     }
 
-    /// <summary>Drops a held item through MoveItemToThis; else picks up, splits, or quick-moves with the Move modifier.</summary>
     private void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
     {
         if (m_dragItem != null)
@@ -184,7 +182,6 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    /// <summary>The split dialog's OK: picks up amount of the chosen stack.</summary>
     public void OnSplitOk(int amount)
     {
         if (m_splitItem != null) SetupDragItem(m_splitItem, m_splitInventory, amount);

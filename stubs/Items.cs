@@ -22,7 +22,6 @@ public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new();
 
-    /// <summary>Puts a copy of the item on the ground.</summary>
     public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
     {
         ItemDrop drop = Object.Instantiate(item.m_dropPrefab, position, rotation).GetComponent<ItemDrop>();
@@ -65,7 +64,6 @@ public class ItemDrop : MonoBehaviour
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
 
-        /// <summary>A copy that shares the item's shared data.</summary>
         public ItemData Clone() => (ItemData)MemberwiseClone();
     }
 }
@@ -98,7 +96,6 @@ public class Inventory
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a.m_shared.m_name == b.m_shared.m_name && a.m_quality == b.m_quality && a.m_worldLevel == b.m_worldLevel && a.m_shared.m_maxStackSize > 1;
 
-    /// <summary>Whether stack more of the item fit: onto stacks of the same item, then into free slots.</summary>
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
         int max = Math.Max(1, item.m_shared.m_maxStackSize);
@@ -173,7 +170,6 @@ public class Inventory
         Changed();
     }
 
-    /// <summary>The quick move: the whole item, as it is, into the first free slot.</summary>
     public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
     {
         Vector2i free = FindEmptySlot();
@@ -184,7 +180,6 @@ public class Inventory
         Changed();
     }
 
-    /// <summary>Moves amount of the item to cell x,y: onto the same item there, else into the empty cell.</summary>
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (x < 0 || y < 0 || x >= m_width || y >= m_height) return false;

@@ -135,7 +135,6 @@ namespace Jotunn.Managers
 
         internal static void InvokeVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
 
-        /// <summary>A copy of a game prefab under an inactive holder, so it never wakes.</summary>
         public GameObject CreateClonedPrefab(string name, string baseName)
         {
             GameObject source = GetPrefab(baseName);

@@ -67,7 +67,6 @@ public class PrivateArea : MonoBehaviour
 
     private void OnDestroy() => s_all.Remove(this);
 
-    /// <summary>Refused inside a ward whose creator is another player than the local one.</summary>
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
     {
         if (Allows(point, radius, Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0L)) return true;

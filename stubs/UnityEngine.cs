@@ -232,7 +232,6 @@ namespace UnityEngine
             foreach (Transform child in go.m_transform.m_children.ToArray()) Collect(child.gameObject, includeInactive, found);
         }
 
-        /// <summary>Runs Awake, OnEnable and OnDisable where this object's or a child's state changed.</summary>
         internal void Refresh()
         {
             bool active = activeInHierarchy;
@@ -348,7 +347,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The frame loop: advances Time.time, runs Update and the repeating invokes.</summary>
     public static class Engine
     {
         internal sealed class Invocation
