@@ -153,7 +153,6 @@ public class Localization
 
     public static Localization instance { get; } = new();
 
-    public string GetSelectedLanguage() => m_language;
     public void SetLanguage(string language) => m_language = language;
 
     public string Localize(string text) => Regex.Replace(text ?? "", @"\$(\w+)", m =>

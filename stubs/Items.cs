@@ -71,7 +71,6 @@ public class ItemDrop : MonoBehaviour
 public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new();
-    private readonly string m_name;
     private readonly int m_width;
     private int m_height;
     private float m_totalWeight;
@@ -79,12 +78,10 @@ public class Inventory
 
     public Inventory(string name, Sprite bkg, int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public void SetHeight(int height) => m_height = height;

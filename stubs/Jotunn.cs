@@ -19,7 +19,7 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod, ClientMustHaveMod, ServerMustHaveMod }
+    public enum CompatibilityLevel { NotEnforced, EveryoneMustHaveMod }
     public enum VersionStrictness { None, Major, Minor, Patch }
     public enum AdminOnlyStrictness { IfOnServer, Always }
 

@@ -11,7 +11,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> m_calls = new();
         public void AddListener(UnityAction call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction call) => m_calls.Remove(call);
 
         public void Invoke()
         {
@@ -23,7 +22,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> m_calls = new();
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => m_calls.Remove(call);
 
         public void Invoke(T0 arg0)
         {
@@ -45,7 +43,6 @@ namespace UnityEngine.UI
 
     public class Selectable : Behaviour
     {
-        public bool interactable { get; set; } = true;
     }
 
     public class Button : Selectable

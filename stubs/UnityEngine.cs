@@ -310,8 +310,6 @@ namespace UnityEngine
                 m_gameObject?.Refresh();
             }
         }
-
-        public bool isActiveAndEnabled => m_enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour
@@ -322,8 +320,6 @@ namespace UnityEngine
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             Engine.s_invokes.Add(new Engine.Invocation { m_target = this, m_method = methodName, m_next = Time.time + time, m_rate = repeatRate });
-
-        public void CancelInvoke() => Engine.s_invokes.RemoveAll(i => i.m_target == this);
 
         internal void Send(string method)
         {
@@ -403,7 +399,6 @@ namespace UnityEngine
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
         public Quaternion rotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 forward => Vector3.forward;
-        public int childCount => m_children.Count;
 
         public Vector3 position
         {
@@ -411,7 +406,6 @@ namespace UnityEngine
             set => m_localPosition = m_parent ? value - m_parent.position : value;
         }
 
-        public Transform GetChild(int index) => m_children[index];
         public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
@@ -573,8 +567,6 @@ namespace UnityEngine
     {
         public Vector3 center, size;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; this.size = size; }
-        public Vector3 min => center - size * 0.5f;
-        public Vector3 max => center + size * 0.5f;
     }
 
     public static class Mathf
@@ -651,7 +643,6 @@ namespace UnityEngine
         public void SetInt(string property, int value) => m_values[property] = value;
         public void SetTexture(string property, Texture value) => m_values[property] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public sealed class Mesh : Object
