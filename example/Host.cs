@@ -169,8 +169,10 @@ namespace MimirsWell.Example
             }
             if (w.Count > 2)
             {
+                int amount = int.Parse(w[2]);
+                if (amount < 1) throw new CommandError($"the amount must be 1 or more, not {amount}");
                 from.OnLeftClick(item.m_gridPos, InventoryGrid.Modifier.Split);
-                gui.OnSplitOk(int.Parse(w[2]));
+                gui.OnSplitOk(amount);
             }
             else
             {
