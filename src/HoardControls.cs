@@ -19,8 +19,8 @@ namespace MimirsWell
         private const float ControlHeight = 28f;
         private const float Inset = 10f;
         /// <summary>
-        /// Narrowest title row that still takes the controls, and the floor for each button's
-        /// width.
+        /// Floor for the search field's and each button's width; the title row takes the controls
+        /// when it holds the field and the filter button.
         /// </summary>
         private const float MinimumGap = 90f;
 
@@ -192,17 +192,19 @@ namespace MimirsWell
             root.SetAsLastSibling();
 
             Rect takeAll = LocalRect(gui.m_takeAllButton ? (RectTransform)gui.m_takeAllButton.transform : null, container);
-            float left = container.rect.xMin;
-            float right = container.rect.xMax;
+            Rect stackAll = LocalRect(gui.m_stackAllButton ? (RectTransform)gui.m_stackAllButton.transform : null, container);
+            // The row between the vanilla buttons; a button a mod has hidden leaves the container edge.
+            float left = takeAll.height > 1f ? takeAll.xMax : container.rect.xMin;
+            float right = stackAll.height > 1f ? stackAll.xMin : container.rect.xMax;
             // When a mod has hidden the take-all button, the title row top goes instead.
             float centreY = takeAll.height > 1f ? takeAll.center.y : container.rect.yMax - 34f;
             // The 40 px keeps 20 px free at each side of the row.
             float gap = right - left - 40f;
             MimirsWellPlugin.Log.LogDebug($"Well window title row: {gap:0} px between the vanilla buttons");
 
-            // Overlapping the vanilla buttons is worse than wasted space, so on a crowded row the
-            // controls stay hidden.
-            if (gap < MinimumGap)
+            // Overlapping the vanilla buttons is worse than wasted space, so on a row without room
+            // for a search field and the filter button, each at the floor, the controls stay hidden.
+            if (gap < (MinimumGap * 2f) + Inset)
             {
                 m_searchGo.SetActive(false);
                 m_sortGo.SetActive(false);

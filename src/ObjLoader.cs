@@ -116,12 +116,12 @@ namespace MimirsWell
             List<int> corners = new(parts.Length - 1);
             for (int i = 1; i < parts.Length; i++)
             {
-                string key = parts[i];
                 // Identical corner strings share one vertex, so a key like 3/5/2 becomes one
-                // index.
+                // index; a relative corner also keys on the counts it counts back from.
+                string key = parts[i].IndexOf('-') < 0 ? parts[i] : parts[i] + "@" + positions.Count + "/" + uvs.Count + "/" + normals.Count;
                 if (!lookup.TryGetValue(key, out int index))
                 {
-                    string[] references = key.Split('/');
+                    string[] references = parts[i].Split('/');
                     index = vertices.Count;
                     vertices.Add(positions[Index(references[0], positions.Count)]);
                     if (references.Length > 1 && references[1].Length > 0 && uvs.Count > 0)

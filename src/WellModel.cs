@@ -102,10 +102,10 @@ namespace MimirsWell
         private static void RemoveDonorEffects(GameObject prefab)
         {
             // Includes inactive children; the whole game object carrying each particle system is
-            // removed, along with anything else on it.
+            // removed, along with anything else on it. A nested one already went with its parent.
             foreach (var particles in prefab.GetComponentsInChildren<ParticleSystem>(true))
             {
-                UnityEngine.Object.DestroyImmediate(particles.gameObject);
+                if (particles) UnityEngine.Object.DestroyImmediate(particles.gameObject);
             }
         }
 

@@ -273,7 +273,7 @@ namespace UnityEngine
     {
         internal GameObject m_gameObject;
 
-        public GameObject gameObject => m_gameObject;
+        public GameObject gameObject => this ? m_gameObject : throw new InvalidOperationException($"The {GetType().Name} has been destroyed");
         public Transform transform => m_gameObject.transform;
         public override string name { get => m_gameObject.name; set => m_gameObject.name = value; }
 
@@ -437,8 +437,19 @@ namespace UnityEngine
 
         public Vector2 anchoredPosition
         {
-            get => new Vector2(m_localPosition.x, m_localPosition.y);
-            set => m_localPosition = new Vector3(value.x, value.y, m_localPosition.z);
+            get => new Vector2(m_localPosition.x, m_localPosition.y) - AnchorPoint;
+            set => m_localPosition = new Vector3(value.x + AnchorPoint.x, value.y + AnchorPoint.y, m_localPosition.z);
+        }
+
+        private Vector2 AnchorPoint
+        {
+            get
+            {
+                if (m_parent is not RectTransform parent) return Vector2.zero;
+                Rect outer = parent.rect;
+                Vector2 at = anchorMin + Vector2.Scale(anchorMax - anchorMin, pivot);
+                return new Vector2(outer.xMin + (outer.width * at.x), outer.yMin + (outer.height * at.y));
+            }
         }
 
         public Vector2 offsetMin

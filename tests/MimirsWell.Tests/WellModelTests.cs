@@ -26,6 +26,21 @@ namespace MimirsWell.Tests
             Assert.Equal("MW_PoolLight", Assert.Single(well.GetComponentsInChildren<Light>(true)).name);
         }
 
+        [Fact]
+        public void DonorWithNestedParticlesLosesThemAllAndStillGetsThePoolLight()
+        {
+            GameObject holder = new("Holder");
+            holder.SetActive(false);
+            GameObject donor = Object.Instantiate(PrefabManager.Instance.GetPrefab("guard_stone"), holder.transform);
+            GameObject inner = new("Inner");
+            inner.transform.SetParent(donor.GetComponentInChildren<ParticleSystem>(true).transform, false);
+            inner.AddComponent<ParticleSystem>();
+            WellModel.Apply(donor, donor.GetComponent<PrivateArea>().m_model);
+            Assert.Empty(donor.GetComponentsInChildren<ParticleSystem>(true));
+            Assert.Equal("MW_PoolLight", Assert.Single(donor.GetComponentsInChildren<Light>(true)).name);
+            Object.Destroy(holder);
+        }
+
         private static Mesh Load(string obj, out List<string> groups)
         {
             string file = Path.GetTempFileName();

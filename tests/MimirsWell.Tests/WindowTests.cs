@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace MimirsWell.Tests
@@ -14,6 +15,13 @@ namespace MimirsWell.Tests
         private static Inventory Mirror => InventoryGui.instance.GetContainerGrid().GetInventory();
         private Inventory Bag => Game.Host.Local.GetInventory();
 
+        private static (float min, float max) Span(Component control)
+        {
+            Vector3[] corners = new Vector3[4];
+            ((RectTransform)control.transform).GetWorldCorners(corners);
+            return (corners[0].x, corners[2].x);
+        }
+
         [Fact]
         public void OpeningTheWellGathersTheChestsInRangeIntoOneGrid()
         {
@@ -23,6 +31,10 @@ namespace MimirsWell.Tests
             Assert.Equal("window: Mímir's Well (1 in use) (name hidden, weight 159 hidden)", Line(show, "window:"));
             Assert.Equal("buttons: take all hidden, stack all hidden", Line(show, "buttons:"));
             Assert.Equal("controls: search \"\" (Search...), All, Sort: Name", Line(show, "controls:"));
+            (float left, float right) = (Span(InventoryGui.instance.m_takeAllButton).max, Span(InventoryGui.instance.m_stackAllButton).min);
+            HoardControls controls = InventoryGui.instance.m_container.GetComponentInChildren<HoardControls>();
+            Assert.All(controls.GetComponentsInChildren<InputField>().Concat<Component>(controls.GetComponentsInChildren<Button>()),
+                c => Assert.True(Span(c).min >= left && Span(c).max <= right, $"{c.name} at {Span(c)} overlaps the vanilla buttons"));
             Assert.Equal("slots: Bronze axe - @0,0, Bronze axe - @1,0, Stone 35 @2,0, Wood 120 @3,0", Line(show, "slots:"));
             Assert.Equal(new[] { 1.3f, 1.3f, 0.45f }, new[] { 2, 3, 5 }.Select(n => Game.Host.Pieces[n - 1].GetComponentInChildren<Light>().intensity));
         }
