@@ -71,7 +71,7 @@ namespace MimirsWell
 
             // Cleared first so the Update check and the button listeners stop acting on a closed
             // well.
-            s_instance.m_hoard = null!;
+            s_instance.m_hoard = null;
             // Releases the input block before the object is disabled, so the game never stays with
             // input blocked.
             s_instance.SetSearchFocus(false);
@@ -334,7 +334,7 @@ namespace MimirsWell
 
         private void UpdateLabels()
         {
-            if (m_hoard == null!)
+            if (m_hoard == null)
             {
                 return;
             }

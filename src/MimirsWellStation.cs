@@ -40,7 +40,7 @@ namespace MimirsWell
         {
             m_nview = GetComponent<ZNetView>();
             // An instance without a ZDO, such as the prefab itself, has no place in the world.
-            if (!m_nview || m_nview.GetZDO() == null!)
+            if (!m_nview || m_nview.GetZDO() == null)
             {
                 return;
             }
