@@ -98,7 +98,7 @@ namespace MimirsWell
                 ", upgrade target " + (Find(chest) ?? "none") +
                 ", current weapon '" + (weapon != null ? weapon.m_shared.m_name : "none") +
                 "', right hand '" + (right != null ? right.m_shared.m_name : "none") +
-                "', " + "carries chisel " + HasChisel() + ", wields chisel " + WieldsChisel());
+                "', carries chisel " + HasChisel() + ", wields chisel " + WieldsChisel());
         }
 
         // Prefab an existing chest upgrades into, null when the chest has no tier up.

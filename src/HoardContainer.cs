@@ -144,8 +144,7 @@ namespace MimirsWell
             // read as taken out.
             if (writeBack) Sync();
 
-            Inventory mirror = Mirror;
-            mirror?.RemoveAll();
+            Mirror?.RemoveAll();
             m_slots.Clear();
 
             StorageSession.End();
@@ -653,14 +652,13 @@ namespace MimirsWell
             // One spare row below the lowest used row leaves room to drop items in; e.g. the
             // lowest used row 3 gives 5 rows unless MinRows is larger.
             m_totalRows = Mathf.Max(MinRows, last + 2);
-            int rows = m_totalRows;
 
             // The game's slot list is cleared and refilled directly, so the mirror holds only
             // fresh clones keyed in m_slots; older instances become unknown.
             slots.Clear();
             m_slots.Clear();
             m_positions.Clear();
-            inventory.SetHeight(rows);
+            inventory.SetHeight(m_totalRows);
 
             foreach (KeyValuePair<HoardEntry, Vector2i> pair in assigned)
             {

@@ -15,8 +15,7 @@ namespace MimirsWell
             CustomLocalization localization = LocalizationManager.Instance.GetLocalization();
 
             // Uses the game's language names, which are spelled out in English.
-            string language = "English";
-            localization.AddTranslation(language, new Dictionary<string, string>
+            localization.AddTranslation("English", new Dictionary<string, string>
             {
                 { "jotunn_cat_mimir", "Mímir" },
                 { "mw_well_name", "Mímir's Well" },
@@ -71,8 +70,7 @@ namespace MimirsWell
             });
 
             // Every key should also appear here, so German players never see raw keys.
-            language = "German";
-            localization.AddTranslation(language, new Dictionary<string, string>
+            localization.AddTranslation("German", new Dictionary<string, string>
             {
                 { "jotunn_cat_mimir", "Mímir" },
                 { "mw_well_name", "Mímirs Brunnen" },
