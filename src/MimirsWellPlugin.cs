@@ -125,15 +125,15 @@ namespace MimirsWell
         {
             // A missing Hammer prefab leaves the game without the chisel only; the other pieces
             // are still added.
-            GameObject hammer = PrefabManager.Instance.CreateClonedPrefab("MW_RuneChisel", PieceTable);
-            if (!hammer)
+            GameObject chisel = PrefabManager.Instance.CreateClonedPrefab(ChestUpgrade.ChiselPrefab, PieceTable);
+            if (!chisel)
             {
                 Log.LogError($"Could not clone {PieceTable}, the rune chisel is not available");
                 return;
             }
 
             // The prefab is the Hammer clone, so it gets the chisel's own texts and no build table.
-            ItemDrop itemDrop = hammer.GetComponent<ItemDrop>();
+            ItemDrop itemDrop = chisel.GetComponent<ItemDrop>();
             if (itemDrop)
             {
                 ItemDrop.ItemData.SharedData shared = itemDrop.m_itemData.m_shared;
@@ -146,19 +146,19 @@ namespace MimirsWell
                 shared.m_buildPieces = null;
             }
 
-            bool added = ItemManager.Instance.AddItem(new CustomItem(hammer, false, new ItemConfig
+            bool added = ItemManager.Instance.AddItem(new CustomItem(chisel, false, new ItemConfig
             {
                 Name = "$mw_chisel",
                 Description = "$mw_chisel_desc",
                 Amount = 1,
                 CraftingStation = "piece_workbench",
-                Icon = RenderIcon(hammer),
+                Icon = RenderIcon(chisel),
                 Requirements = new[]
                 {
                     Req("FineWood", 10), Req("Bronze", 3), Req("GreydwarfEye", 10), Req("SurtlingCore", 1),
                 },
             }));
-            Log.LogDebug($"Rune chisel registered: {added}, prefab '{hammer.name}', item name '{itemDrop?.m_itemData.m_shared.m_name}'");
+            Log.LogDebug($"Rune chisel registered: {added}, prefab '{chisel.name}', item name '{itemDrop?.m_itemData.m_shared.m_name}'");
         }
 
         /// <summary>

@@ -135,7 +135,7 @@ namespace MimirsWell
             float bestDistance = float.MaxValue;
             // Squared once for the loop; the strict less-than keeps the first of two wells at the
             // same distance.
-            float radius = Radius * Radius;
+            float squaredRadius = Radius * Radius;
 
             foreach (MimirsWellStation well in All)
             {
@@ -145,7 +145,7 @@ namespace MimirsWell
                 }
 
                 float distance = (well.transform.position - position).sqrMagnitude;
-                if (distance <= radius && distance < bestDistance)
+                if (distance <= squaredRadius && distance < bestDistance)
                 {
                     best = well;
                     bestDistance = distance;
